@@ -39,6 +39,17 @@ namespace WiFiTunesSync
         /// アップデート確認サーバー。
         /// </summary>
         public static readonly string UPDATE_URL_SERVER = "http://update-server.example/projects/";
+        /// <summary>
+        /// 更新情報 XML のルートのバージョン名、バージョンコード属性。
+        /// </summary>
+        public static readonly string UPDATE_XML_ELEMENT_NAME_VERSION_NAME = "versionName";
+        public static readonly string UPDATE_XML_ELEMENT_NAME_VERSION_CODE = "versionCode";
+        /// <summary>
+        /// 更新情報 XML のファイル要素と、その URL パス、SHA1 属性。
+        /// </summary>
+        public static readonly string UPDATE_XML_ELEMENT_NAME_FILELIST = "file";
+        public static readonly string UPDATE_XML_ELEMENT_NAME_URLPATH = "path";
+        public static readonly string UPDATE_XML_ELEMENT_NAME_SHA1 = "sha1";
     
     }
 }

@@ -19,7 +19,7 @@ namespace WiFiTunesSync.Command
             WriteOkStatus(writer);
             try
             {
-                using (StreamReader reader = new StreamReader(Log.LOG_FILE_PATH, Encoding.GetEncoding(Strings.UTF8_ALIAS)))
+                using (StreamReader reader = new StreamReader(Log.LOG_FILE_PATH, Encoding.GetEncoding("shift-jis")))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
