@@ -114,7 +114,7 @@ namespace WiFiTunesSync
                 {
                     if (count > 4)
                     {
-                        _errorId = "daemon.startup.failure";
+                        _errorId = "SERVER_PORT_CONFLICT";
                         Exception = ex;
                         Log.Write("サーバーの起動に失敗。4回試行しましたが、ダメでした。起動終了。");
                         return;

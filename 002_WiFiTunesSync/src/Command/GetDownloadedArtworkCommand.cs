@@ -52,7 +52,7 @@ namespace WiFiTunesSync.Command
                     {
                         // With output false nothing is sent, but the temp thumbnail is still
                         // deleted in finally.
-                        if (!isOutput)
+                        if (isOutput)
                         {
                             // 開始時刻
                             DateTime startTime = DateTime.Now;

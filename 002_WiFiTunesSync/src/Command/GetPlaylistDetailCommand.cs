@@ -94,9 +94,9 @@ namespace WiFiTunesSync.Command
                                         string location = fileOrCdTrack.Location;
                                         if (!string.IsNullOrEmpty(location))
                                         {
-                                            // Keeps only the file name; with no backslash,
-                                            // LastIndexOf gives -1 and the whole path is kept.
-                                            int last = location.LastIndexOf('\\');
+                                            // Keeps only the file name; with no directory
+                                            // separator, LastIndexOf gives -1 and the whole path is kept.
+                                            int last = location.LastIndexOf(Path.DirectorySeparatorChar);
                                             location_file = location.Substring(last + 1);
                                         }
                                         // For file tracks the album artist replaces the artist in
