@@ -150,7 +150,7 @@ namespace WiFiTunesSync
                     int nProcessors, woThreads;
                     ThreadPool.GetAvailableThreads(out nProcessors, out woThreads);
                     Log.Write("いまのスレッドプールの空きスレッド数 : " + nProcessors);
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(RequestReceived), listener);
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(RequestReceived), listener.AcceptTcpClient());
                 }
                 else
                 {
@@ -198,8 +198,7 @@ namespace WiFiTunesSync
         {
             try
             {
-                TcpListener listener = e as TcpListener;
-                using (TcpClient client = listener.AcceptTcpClient())
+                using (TcpClient client = e as TcpClient)
                 {
                     Log.Write("新しいリクエストを受け取ったスレッドのハッシュ : " + client.GetHashCode());
 
