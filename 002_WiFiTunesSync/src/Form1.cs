@@ -60,7 +60,7 @@ namespace WiFiTunesSync
             this.MaximizeBox = false;
 
             //Close disabled
-            this.Closing += new CancelEventHandler(this.HideAction);
+            this.FormClosing += new FormClosingEventHandler(this.HideAction);
 
             this.Resize += this.ResizePerformed;
 
@@ -249,10 +249,14 @@ namespace WiFiTunesSync
             }
         }
         
-        private void HideAction(Object sender, CancelEventArgs e)
+        private void HideAction(Object sender, FormClosingEventArgs e)
         {
-            e.Cancel = true;
-            this.Visible = false;
+            // Only the user's close hides; Application.Exit and Restart still close the form.
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                this.Visible = false;
+            }
         }
 
         private void HideAction(Object sender, EventArgs e)
@@ -470,7 +474,7 @@ namespace WiFiTunesSync
                         port_text.Text = Consts.DEFAULT_PORT.ToString();
                         password.Text = string.Empty;
 
-                        this.Notify();
+                        this.SaveSettings(sender, e);
                     }
                     break;
                 default:
@@ -480,7 +484,7 @@ namespace WiFiTunesSync
                         port_text.Text = Consts.DEFAULT_PORT.ToString();
                         password.Text = string.Empty;
 
-                        this.Notify();
+                        this.SaveSettings(sender, e);
                     }
                     break;
             }
