@@ -5,12 +5,15 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using WiFiTunesSync;
+using WiFiTunesSyncCommon;
 using Xunit;
 
 namespace WiFiTunesSyncTests
 {
     /// <summary>
     /// Starts the real Daemon once, on a free loopback port, with the stand-in's sample library.
+    /// Mono keeps CommonApplicationData at /usr/share: a recorded update there is set aside for
+    /// the run and put back after.
     /// </summary>
     public class DaemonFixture : IDisposable
     {
@@ -18,12 +21,18 @@ namespace WiFiTunesSyncTests
         public const string End = "__END__";
 
         public static readonly string LibraryDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-library");
+        private static readonly string Backup = GlobalConsts.COMMON_APP_DATA_DIR + ".testbackup";
 
         public readonly int Port;
         private readonly Daemon daemon = new Daemon();
 
         public DaemonFixture()
         {
+            if (Directory.Exists(GlobalConsts.COMMON_APP_DATA_DIR))
+            {
+                Directory.Move(GlobalConsts.COMMON_APP_DATA_DIR, Backup);
+            }
+            VersionInfo.Load();
             Environment.SetEnvironmentVariable("ITUNES_LIBRARY", Path.Combine(LibraryDir, "library.xml"));
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -43,7 +52,7 @@ namespace WiFiTunesSyncTests
         /// </summary>
         public byte[] Exchange(string request)
         {
-            using (TcpClient client = new TcpClient("127.0.0.1", Port))
+            using (TcpClient client = new TcpClient("127.0.0.1", Port) { ReceiveTimeout = 30000 })
             using (NetworkStream stream = client.GetStream())
             using (MemoryStream reply = new MemoryStream())
             {
@@ -72,6 +81,14 @@ namespace WiFiTunesSyncTests
         public void Dispose()
         {
             daemon.Stop();
+            if (Directory.Exists(GlobalConsts.COMMON_APP_DATA_DIR))
+            {
+                Directory.Delete(GlobalConsts.COMMON_APP_DATA_DIR, true);
+            }
+            if (Directory.Exists(Backup))
+            {
+                Directory.Move(Backup, GlobalConsts.COMMON_APP_DATA_DIR);
+            }
         }
     }
 
