@@ -121,7 +121,7 @@ namespace WiFiTunesSyncTests
             Assert.Equal(new[] { "1,2,11,11", "Morning Walk", "The Sample Band", "First Steps" }, fields.Take(4));
             Assert.Equal(new[] { "True", ".png" }, fields.Skip(7).Take(2));
             int announced = int.Parse(fields[9]);
-            Assert.Equal("Walking in the morning\tunder a    blue sky\t", lines[3]);
+            Assert.Equal("Walking in the morning\tunder a    blue sky\tby noon\t", lines[3]);
 
             string thumbnail = ArtworkUtils.GetArtworkTempThumbnailFilePath("1,2,11,11");
             Assert.True(File.Exists(thumbnail));

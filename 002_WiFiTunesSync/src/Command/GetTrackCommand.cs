@@ -178,7 +178,7 @@ namespace WiFiTunesSync.Command
                         lyricStr = StringUtils.ReplaceTab2Spaces(lyricStr);
                         // Each lyric line ends with a tab so the whole text fits in one reply
                         // line; tabs inside it become spaces first.
-                        string[] lyricStrs = lyricStr.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
+                        string[] lyricStrs = lyricStr.Split(new string[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
                         foreach (string l in lyricStrs)
                         {
                             writer.Write(l);
