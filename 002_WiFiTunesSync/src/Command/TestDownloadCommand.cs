@@ -41,7 +41,7 @@ namespace WiFiTunesSync.Command
 
                 bs.Write(buf, 0, writeSize);
                 restRequestLength -= bufferSize;
-                sendLength += bufferSize;
+                sendLength += writeSize;
             }
             bs.Flush();
             Trace.WriteLine("送信したバイナリーデータサイズ : " + sendLength);
