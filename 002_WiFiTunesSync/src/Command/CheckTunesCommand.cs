@@ -20,6 +20,10 @@ namespace WiFiTunesSync.Command
                 try
                 {
                     Process[] ie = Process.GetProcessesByName("IEXPLORER");
+                    foreach (Process process in ie)
+                    {
+                        process.Dispose();
+                    }
                     isTunesStart = SystemInfoUtils.isiTunesStart();
                 }
                 catch (Exception)

@@ -36,6 +36,10 @@ namespace WiFiTunesSync.Util
                 ret = true;
                 break;
             }
+            foreach (Process myProcess in myProcesses)
+            {
+                myProcess.Dispose();
+            }
 
             return ret;
         }
@@ -60,7 +64,7 @@ namespace WiFiTunesSync.Util
                         switch (os.Version.Minor)
                         {
                             case 0:
-                                result = "Winodws 98";
+                                result = "Windows 95";
                                 break;
                             case 10:
                                 result = "Windows 98 SE";
