@@ -157,6 +157,7 @@ namespace WiFiTunesSync
                     System.Threading.Thread.Sleep(DEFAULT_RETRY_INTERVAL);
                 }
             }
+            listener.Stop();
             Log.Write("終了フラグが立っているので無限ループを抜けました。");
         }
 
