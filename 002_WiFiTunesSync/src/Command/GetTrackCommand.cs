@@ -124,8 +124,10 @@ namespace WiFiTunesSync.Command
                                             // The thumbnail stays on disk for the artwork command
                                             // to stream and delete.
                                             thumbnail.Save(tempThumbFile, ArtworkUtils.GetArtworkImageFormat(artwork));
+                                            thumbnail.Dispose();
                                             isOutputThumb = true;
                                         }
+                                        original.Dispose();
                                     }
 
                                     if (!isOutputThumb)
