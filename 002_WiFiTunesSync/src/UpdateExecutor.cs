@@ -32,6 +32,7 @@ namespace WiFiTunesSync
             String updateUrl = updateUrlServer + Consts.UPDATE_URL_XML_PATH;
             Log.Debug("Update URL : " + updateUrl);
             String xml = webClient.DownloadString(updateUrl);
+            webClient.Dispose();
 
             Log.Write("Update XML : " + xml);
 
@@ -124,6 +125,7 @@ namespace WiFiTunesSync
                 WebClient webClient = new System.Net.WebClient();
                 System.Uri updataFileUri = new System.Uri(updateUrlServer + Consts.UPDATE_URL_DIR_PATH + updateFile.UrlPath);
                 webClient.DownloadFile(updataFileUri, downloadFilePath);
+                webClient.Dispose();
 
                 Log.Write("Download Complete : " + updateFile.FilePath);
                 Log.Write("CHECK HASH START : " + updateFile.FilePath);
@@ -135,6 +137,7 @@ namespace WiFiTunesSync
                     byte[] hash = sha1Provider.ComputeHash(fileStream);
                     sb.Append(System.BitConverter.ToString(hash).Replace("-", string.Empty));
                 }
+                sha1Provider.Dispose();
 
                 //ハッシュが一緒かどうかチェック
                 if (updateFile.Sha1 == sb.ToString())
